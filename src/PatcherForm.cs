@@ -138,7 +138,7 @@ internal sealed class PatcherForm : Form
         {
             var configPath = Path.Combine(_root, "patcher-config.json");
             if (File.Exists(configPath))
-                _config = JsonSerializer.Deserialize<PatcherConfig>(await File.ReadAllTextAsync(configPath), JsonOptions()) ?? new PatcherConfig();
+                _config = JsonSerializer.Deserialize<PatcherConfig>(File.ReadAllText(configPath), JsonOptions()) ?? new PatcherConfig();
 
             // EnsureSlash matters because Uri resolution drops the last path segment of a base URL
             // that does not end in '/'.
@@ -149,7 +149,7 @@ internal sealed class PatcherForm : Form
             using var response = await _http.SendAsync(request); response.EnsureSuccessStatusCode();
             var json = await response.Content.ReadAsStringAsync();
             _manifest = JsonSerializer.Deserialize<ReleaseManifest>(json, JsonOptions()) ?? throw new InvalidDataException("The release manifest is empty.");
-            var installed = File.Exists(Path.Combine(_root, ".patch-version")) ? (await File.ReadAllTextAsync(Path.Combine(_root, ".patch-version"))).Trim() : "";
+            var installed = File.Exists(Path.Combine(_root, ".patch-version")) ? File.ReadAllText(Path.Combine(_root, ".patch-version")).Trim() : "";
             var hasInstallation = File.Exists(Path.Combine(_root, _config.GameExecutable));
             // The game executable's presence, not only the version file, decides whether a full
             // base install is required.
@@ -222,21 +222,21 @@ internal sealed class PatcherForm : Form
                 // Falls back to the manifest size when the server sends no Content-Length. If both
                 // are zero, the progress bar stays at 0 rather than dividing by zero.
                 var total = response.Content.Headers.ContentLength ?? package.ArchiveSize;
-                await using (var source = await response.Content.ReadAsStreamAsync())
-                await using (var destination = new FileStream(archive, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, true))
+                using (var source = await response.Content.ReadAsStreamAsync())
+                using (var destination = new FileStream(archive, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, true))
                 {
                     var buffer = new byte[1 << 20]; long downloaded = 0; int read;
-                    while ((read = await source.ReadAsync(buffer)) > 0)
-                    { await destination.WriteAsync(buffer.AsMemory(0, read)); downloaded += read; _progress.Value = total > 0 ? (int)Math.Min(100, downloaded * 100 / total) : 0; _status.Text = $"Package {number}/{count}: {FormatBytes(downloaded)} / {FormatBytes(total)} ({package.Version})"; }
+                    while ((read = await source.ReadAsync(buffer, 0, buffer.Length)) > 0)
+                    { await destination.WriteAsync(buffer, 0, read); downloaded += read; _progress.Value = total > 0 ? (int)Math.Min(100, downloaded * 100 / total) : 0; _status.Text = $"Package {number}/{count}: {FormatBytes(downloaded)} / {FormatBytes(total)} ({package.Version})"; }
                 }
                 // A size of zero in the manifest skips this check; the checksum below still
                 // applies.
                 if (package.ArchiveSize > 0 && new FileInfo(archive).Length != package.ArchiveSize)
                     throw new InvalidDataException("Package size mismatch: " + package.Version);
                 _status.Text = $"Verifying package {number}/{count} ({package.Version})…";
-                await using (var stream = File.OpenRead(archive))
+                using (var stream = File.OpenRead(archive))
                 {
-                    var hash = Convert.ToHexString(await SHA256.HashDataAsync(stream)).ToLowerInvariant();
+                    var hash = BitConverter.ToString(SHA256.Create().ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
                     if (!hash.Equals(package.ArchiveSha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Package checksum mismatch: " + package.Version);
                 }
                 _status.Text = $"Installing package {number}/{count} ({package.Version})…";
@@ -271,7 +271,7 @@ internal sealed class PatcherForm : Form
                 // The version file is written only after every entry of this package has been
                 // extracted, so a failure part-way through leaves the previous version recorded
                 // and the package is offered again.
-                await File.WriteAllTextAsync(Path.Combine(_root, ".patch-version"), package.Version);
+                File.WriteAllText(Path.Combine(_root, ".patch-version"), package.Version);
             }
         finally { try { if (File.Exists(archive)) File.Delete(archive); } catch { } }
     }
@@ -296,7 +296,7 @@ internal sealed class PatcherForm : Form
     }
 
     private static JsonSerializerOptions JsonOptions() => new() { PropertyNameCaseInsensitive = true, PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
-    private static string EnsureSlash(string s) => s.EndsWith('/') ? s : s + "/";
+    private static string EnsureSlash(string s) => s.EndsWith("/") ? s : s + "/";
 
     /// <summary>
     /// Uses binary units: 1,572,864 bytes is shown as "1.5 MB".

@@ -1,0 +1,7 @@
+namespace FenraVan;
+
+internal sealed class PatcherConfig
+{
+    public string BaseUrl { get; set; } = "";
+    public string GameExecutable { get; set; } = "Omicron.exe";
+}
