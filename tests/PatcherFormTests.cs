@@ -19,7 +19,7 @@ public sealed class PatcherFormTests : IDisposable
 
     private Task UpdateAsync(string baseUrl)
     {
-        File.WriteAllText(Path.Combine(_game, "patcher-config.json"), "{\"base_url\": \"" + baseUrl + "\", \"game_executable\": \"Omicron.exe\"}");
+        File.WriteAllText(Path.Combine(_game, "patcher-config.json"), "{\"base_url\": \"" + baseUrl + "\"}");
         return new PatcherForm(testRoot: _game).TestUpdateAsync();
     }
 
