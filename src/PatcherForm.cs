@@ -213,66 +213,66 @@ internal sealed class PatcherForm : Form
         var archive = Path.Combine(Path.GetTempPath(), "Omicron-" + Guid.NewGuid().ToString("N") + ".zip");
         try
         {
-                // The leading slash is trimmed so the URL resolves under the configured base path.
-                // A rooted path would replace that base path entirely.
-                var requestUri = new Uri(new Uri(EnsureSlash(_config.BaseUrl)), package.ArchiveUrl.TrimStart('/'));
-                _status.Text = $"Downloading package {number}/{count} ({package.Version})…";
-                using var response = await _http.GetAsync(requestUri, HttpCompletionOption.ResponseHeadersRead);
-                response.EnsureSuccessStatusCode();
-                // Falls back to the manifest size when the server sends no Content-Length. If both
-                // are zero, the progress bar stays at 0 rather than dividing by zero.
-                var total = response.Content.Headers.ContentLength ?? package.ArchiveSize;
-                using (var source = await response.Content.ReadAsStreamAsync())
-                using (var destination = new FileStream(archive, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, true))
-                {
-                    var buffer = new byte[1 << 20]; long downloaded = 0; int read;
-                    while ((read = await source.ReadAsync(buffer, 0, buffer.Length)) > 0)
-                    { await destination.WriteAsync(buffer, 0, read); downloaded += read; _progress.Value = total > 0 ? (int)Math.Min(100, downloaded * 100 / total) : 0; _status.Text = $"Package {number}/{count}: {FormatBytes(downloaded)} / {FormatBytes(total)} ({package.Version})"; }
-                }
-                // A size of zero in the manifest skips this check; the checksum below still
-                // applies.
-                if (package.ArchiveSize > 0 && new FileInfo(archive).Length != package.ArchiveSize)
-                    throw new InvalidDataException("Package size mismatch: " + package.Version);
-                _status.Text = $"Verifying package {number}/{count} ({package.Version})…";
-                using (var stream = File.OpenRead(archive))
-                {
-                    var hash = BitConverter.ToString(SHA256.Create().ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
-                    if (!hash.Equals(package.ArchiveSha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Package checksum mismatch: " + package.Version);
-                }
-                _status.Text = $"Installing package {number}/{count} ({package.Version})…";
-                _progress.Value = 0;
-                using var zip = ZipFile.OpenRead(archive);
-                var rootFull = Path.GetFullPath(_root);
-                // Every entry's target path is resolved before anything is written, so a package
-                // that fails path resolution or contains duplicates aborts with the game folder
-                // untouched.
-                var paths = zip.Entries.Select(e => PackagePaths.Target(rootFull, e.FullName)).ToArray();
-                // Paths are compared case-insensitively, so two entries that differ only in letter
-                // case count as a duplicate and reject the whole package.
-                if (paths.Distinct(StringComparer.OrdinalIgnoreCase).Count() != paths.Length)
-                    throw new InvalidDataException("Duplicate path in package.");
-                for (var index = 0; index < zip.Entries.Count; index++)
-                    {
-                        var entry = zip.Entries[index]; var target = paths[index];
-                        if (string.IsNullOrEmpty(entry.Name)) Directory.CreateDirectory(target);
-                        else
-                        {
-                            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                            // An entry that maps onto the running updater's own executable is
-                            // skipped; every other file is overwritten in place.
-                            if (!string.Equals(target, Application.ExecutablePath, StringComparison.OrdinalIgnoreCase))
-                                entry.ExtractToFile(target, true);
-                        }
-                        _progress.Value = (index + 1) * 100 / Math.Max(1, zip.Entries.Count);
-                        // Yielding every 25 entries keeps the UI responsive and the progress bar
-                        // repainting during long extractions.
-                        if (index % 25 == 0) await Task.Yield();
-                    }
-                // The version file is written only after every entry of this package has been
-                // extracted, so a failure part-way through leaves the previous version recorded
-                // and the package is offered again.
-                File.WriteAllText(Path.Combine(_root, ".patch-version"), package.Version);
+            // The leading slash is trimmed so the URL resolves under the configured base path.
+            // A rooted path would replace that base path entirely.
+            var requestUri = new Uri(new Uri(EnsureSlash(_config.BaseUrl)), package.ArchiveUrl.TrimStart('/'));
+            _status.Text = $"Downloading package {number}/{count} ({package.Version})…";
+            using var response = await _http.GetAsync(requestUri, HttpCompletionOption.ResponseHeadersRead);
+            response.EnsureSuccessStatusCode();
+            // Falls back to the manifest size when the server sends no Content-Length. If both
+            // are zero, the progress bar stays at 0 rather than dividing by zero.
+            var total = response.Content.Headers.ContentLength ?? package.ArchiveSize;
+            using (var source = await response.Content.ReadAsStreamAsync())
+            using (var destination = new FileStream(archive, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, true))
+            {
+                var buffer = new byte[1 << 20]; long downloaded = 0; int read;
+                while ((read = await source.ReadAsync(buffer, 0, buffer.Length)) > 0)
+                { await destination.WriteAsync(buffer, 0, read); downloaded += read; _progress.Value = total > 0 ? (int)Math.Min(100, downloaded * 100 / total) : 0; _status.Text = $"Package {number}/{count}: {FormatBytes(downloaded)} / {FormatBytes(total)} ({package.Version})"; }
             }
+            // A size of zero in the manifest skips this check; the checksum below still
+            // applies.
+            if (package.ArchiveSize > 0 && new FileInfo(archive).Length != package.ArchiveSize)
+                throw new InvalidDataException("Package size mismatch: " + package.Version);
+            _status.Text = $"Verifying package {number}/{count} ({package.Version})…";
+            using (var stream = File.OpenRead(archive))
+            {
+                var hash = BitConverter.ToString(SHA256.Create().ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
+                if (!hash.Equals(package.ArchiveSha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Package checksum mismatch: " + package.Version);
+            }
+            _status.Text = $"Installing package {number}/{count} ({package.Version})…";
+            _progress.Value = 0;
+            using var zip = ZipFile.OpenRead(archive);
+            var rootFull = Path.GetFullPath(_root);
+            // Every entry's target path is resolved before anything is written, so a package
+            // that fails path resolution or contains duplicates aborts with the game folder
+            // untouched.
+            var paths = zip.Entries.Select(e => PackagePaths.Target(rootFull, e.FullName)).ToArray();
+            // Paths are compared case-insensitively, so two entries that differ only in letter
+            // case count as a duplicate and reject the whole package.
+            if (paths.Distinct(StringComparer.OrdinalIgnoreCase).Count() != paths.Length)
+                throw new InvalidDataException("Duplicate path in package.");
+            for (var index = 0; index < zip.Entries.Count; index++)
+            {
+                var entry = zip.Entries[index]; var target = paths[index];
+                if (string.IsNullOrEmpty(entry.Name)) Directory.CreateDirectory(target);
+                else
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                    // An entry that maps onto the running updater's own executable is
+                    // skipped; every other file is overwritten in place.
+                    if (!string.Equals(target, Application.ExecutablePath, StringComparison.OrdinalIgnoreCase))
+                        entry.ExtractToFile(target, true);
+                }
+                _progress.Value = (index + 1) * 100 / Math.Max(1, zip.Entries.Count);
+                // Yielding every 25 entries keeps the UI responsive and the progress bar
+                // repainting during long extractions.
+                if (index % 25 == 0) await Task.Yield();
+            }
+            // The version file is written only after every entry of this package has been
+            // extracted, so a failure part-way through leaves the previous version recorded
+            // and the package is offered again.
+            File.WriteAllText(Path.Combine(_root, ".patch-version"), package.Version);
+        }
         finally { try { if (File.Exists(archive)) File.Delete(archive); } catch { } }
     }
 
